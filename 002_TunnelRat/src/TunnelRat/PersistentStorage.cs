@@ -13,6 +13,17 @@ namespace TunnelRat {
 				return pinstance; }
 			}
 		}
+		/// <summary>
+		/// Opens the user's isolated store, starts from the Settings dialog's own defaults and
+		/// loads whatever was stored over them.
+		/// </summary>
+		private PersistentStorage() {
+			this.OptionFileName = "TunnelRat.options";
+			this.userStore = IsolatedStorageFile.GetUserStoreForAssembly();
+			this.userOptions = new UserOptions("", 10, 2000, "", "", "", "None", false, true, true, "", false, 1);
+			this.GetOptions();
+		}
+
 		#region new method
 		public string VPNname {
 			get { lock(prop) {return this.userOptions.strVPNname;}}

@@ -26,7 +26,7 @@ namespace TunnelRat
         private static extern int RasGetConnectStatus(IntPtr hrasconn, ref RASCONNSTATUS lprasconnstatus);
         [DllImport("RASAPI32", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern int RasHangUp(IntPtr hrasconn);
-        [DllImport("RASAPI32", CharSet = CharSet.Auto, SetLastError = true)]
+        [DllImport("RASAPI32", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int RasGetErrorString(uint uErrorValue, [Out, In] string lpszErrorString, int cBufSize);
         [DllImport("RASAPI32", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern int RasEnumConnections([Out, In] RASCONN[] lprasconn, ref int lpcb, ref int lpcConnections); 

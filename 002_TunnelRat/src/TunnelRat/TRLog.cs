@@ -2,7 +2,7 @@ using System;
 using JCMLib;
 
 using SolleTix;
-using JCMLib.NotifyIconEx;
+using static JCMLib.NotifyIconEx;
 
 namespace TunnelRat
 {

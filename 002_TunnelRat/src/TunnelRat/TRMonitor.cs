@@ -279,9 +279,9 @@ namespace TunnelRat
 						}
                         TrayForm.Instance.wink(true);
                         Log.write(logLevel.Debug, "Poll starting");
-						// Up to four pings, each waiting the configured timeout; for example a
-						// 2000 ms timeout can take about 8 seconds before recovery starts.
-						if (IsResponding(Ras.Instance.ServerIPAddress, UStor.Timeout, 4))
+						// Up to the configured number of attempts, each waiting the configured timeout;
+						// for example 4 attempts of 2000 ms can take about 8 seconds before recovery starts.
+						if (IsResponding(Ras.Instance.ServerIPAddress, UStor.Timeout, UStor.Attempts))
 						{
 							TFInstance.UpdateStatus(status.Up, BRun, BError);
 						}
@@ -333,7 +333,7 @@ namespace TunnelRat
 				}
 				else
 				{
-					Log.write(logLevel.Warning, "ping attempt " + i + " timeout after " + timeout + " milliseconds"); 
+					Log.write(logLevel.Warn, "ping attempt " + i + " timeout after " + timeout + " milliseconds"); 
 				}
             }
 			return false;

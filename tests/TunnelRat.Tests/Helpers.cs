@@ -1,0 +1,155 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using TunnelRat;
+using Xunit;
+
+// The program's singletons allow one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TunnelRat.Tests
+{
+	/// <summary>
+	/// Phonebooks, waits and access to the forms' controls, shared by the tests.
+	/// </summary>
+	public static class Helpers
+	{
+		public const string Office = "[Office VPN]\nType=vpn\nHost=vpn.office.test\nServerIP=127.0.0.1\nClientIP=127.0.0.2\nUser=alice\nPassword=secret\nSavedUser=alice\nSavedPassword=secret\nOnline=1\n";
+		public const string Lab = "[Lab VPN]\nType=vpn\nHost=vpn.lab.test\nServerIP=127.0.1.1\nClientIP=127.0.1.2\nUser=bob\nPassword=hunter2\nDomain=LAB\nSavedUser=bob\nSavedPassword=hunter2\nSavedDomain=LAB\nOnline=1\n";
+		public const string Modem = "[Dial-up]\nType=modem\nHost=5550100\nServerIP=127.0.2.1\nClientIP=127.0.2.2\nOnline=1\n";
+
+		public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+		private static readonly string strPhonebook = Path.Combine(Path.GetTempPath(), "tr-phonebook-" + Process.GetCurrentProcess().Id + ".txt");
+
+		static Helpers()
+		{
+			Environment.SetEnvironmentVariable("RASPHONE", strPhonebook);
+			Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
+			// The per-user Run key that Windows always has.
+			Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
+			SolleTix.Log.Logfile = Path.Combine(Path.GetTempPath(), "tr-test-" + Process.GetCurrentProcess().Id + ".log");
+		}
+
+		/// <summary>
+		/// Sets up the test environment above before a test runs.
+		/// </summary>
+		public static void Ready()
+		{
+		}
+
+		/// <summary>
+		/// Writes the phonebook that the RAS stand-in reads.
+		/// </summary>
+		public static void Phonebook(params string[] astrEntries)
+		{
+			File.WriteAllText(strPhonebook, string.Join("\n", astrEntries));
+		}
+
+		/// <summary>
+		/// Stored settings for a test: the VPN name set so that no dialog opens.
+		/// </summary>
+		public static PersistentStorage Settings(string strVPN)
+		{
+			PersistentStorage UStor = PersistentStorage.Instance;
+			UStor.VPNname = strVPN;
+			UStor.UseSavedCredentials = false;
+			UStor.VPNUserName = "alice";
+			UStor.VPNPassword = "secret";
+			UStor.VPNDomain = "";
+			UStor.PollingInterval = 1;
+			UStor.Timeout = 500;
+			UStor.Attempts = 1;
+			UStor.ShowBalloons = true;
+			UStor.StartMonitor = false;
+			UStor.AutoRun = false;
+			UStor.Hint = "";
+			return UStor;
+		}
+
+		/// <summary>
+		/// The tray form that the program's singletons report to, its handle made on this thread.
+		/// </summary>
+		public static TrayForm Tray
+		{
+			get
+			{
+				if (PersistentStorage.Instance.VPNname == "") Settings("Office VPN");
+				TrayForm tf = TrayForm.Instance;
+				IntPtr h = tf.Handle;
+				return tf;
+			}
+		}
+
+		/// <summary>
+		/// Pumps this thread's messages until the condition holds; false after the timeout.
+		/// </summary>
+		public static bool WaitFor(Func<bool> fCondition, int iMilliseconds = 15000)
+		{
+			DateTime dtEnd = DateTime.Now.AddMilliseconds(iMilliseconds);
+			while (!fCondition())
+			{
+				if (DateTime.Now > dtEnd) return false;
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			return true;
+		}
+
+		public static T Field<T>(object o, string strName)
+		{
+			Type t = o as Type ?? o.GetType();
+			return (T)t.GetField(strName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o is Type ? null : o);
+		}
+
+		/// <summary>
+		/// Answers the modal form with this caption once it opens, from another thread.
+		/// </summary>
+		public static Thread Answer(string strCaption, DialogResult dr, Action<Form> aBefore = null)
+		{
+			Thread t = new Thread(() =>
+			{
+				Form f = null;
+				for (int i = 0; i < 1000 && f == null; i++)
+				{
+					Thread.Sleep(20);
+					foreach (Form o in new System.Collections.ArrayList(Application.OpenForms))
+					{
+						if (o.Text == strCaption && o.Visible) f = o;
+					}
+				}
+				if (f == null) return;
+				Thread.Sleep(200);
+				f.Invoke((MethodInvoker)(() =>
+				{
+					if (aBefore != null) aBefore(f);
+					f.DialogResult = dr;
+				}));
+			});
+			t.IsBackground = true;
+			t.Start();
+			return t;
+		}
+
+		/// <summary>
+		/// Starts TunnelRat.exe as its user does, under Mono.
+		/// </summary>
+		public static Process Start(string strArgs)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("mono", "TunnelRat.exe " + strArgs);
+			psi.WorkingDirectory = Folder;
+			psi.UseShellExecute = false;
+			return Process.Start(psi);
+		}
+
+		public static void KillAll(string strName)
+		{
+			foreach (Process p in Process.GetProcessesByName(strName))
+			{
+				try { p.Kill(); p.WaitForExit(5000); } catch { }
+			}
+		}
+	}
+}

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using Microsoft.Win32;
+using SolleTix;
+using Xunit;
+
+namespace TunnelRat.Tests
+{
+	public class LogTests
+	{
+		public LogTests() { Helpers.Ready(); }
+
+		[Fact]
+		public void LevelNamesSetTheLevelAndWritesBelowItAreDropped()
+		{
+			File.Delete(Log.Logfile);
+			Log.sLogLevel = "Warnings";
+			Assert.Equal(logLevel.Warn, Log.LogLevel);
+			Log.write(logLevel.Debug, "dropped debug");
+			Log.write(logLevel.Info, "kept info");
+			Log.sLogLevel = "None";
+			Log.write(logLevel.Info, "dropped at none");
+			string strLog = File.ReadAllText(Log.Logfile);
+			Assert.DoesNotContain("dropped", strLog);
+			Assert.Contains(" I kept info", strLog);
+		}
+
+		[Fact]
+		public void AnErrorIsEchoedToTheConsoleAndAnUnknownNameKeepsTheLevel()
+		{
+			Log.sLogLevel = "Diagnostics";
+			TextWriter twOut = Console.Out;
+			StringWriter sw = new StringWriter();
+			Console.SetOut(sw);
+			try
+			{
+				Log.sLogLevel = "loud";
+				Log.write(logLevel.Error, "bad thing");
+			}
+			finally
+			{
+				Console.SetOut(twOut);
+			}
+			Assert.Equal(logLevel.Debug, Log.LogLevel);
+			Assert.Contains(" E Invalid Logging Level Specified", sw.ToString());
+			Assert.Contains(" E bad thing", sw.ToString());
+		}
+	}
+
+	public class CryptoLibTests
+	{
+		private static readonly byte[] Key = new byte[24] {1,2,3,4,5,6,7,8,9,10,11,12,13,14,15,16,17,18,19,20,21,22,23,24};
+		private static readonly byte[] IV = new byte[16] {1,2,3,4,5,6,7,8,9,10,11,12,13,14,15,16};
+
+		[Fact]
+		public void RoundTripHidesTheTextAndAWrongKeyFails()
+		{
+			string strSecret = CryptoLib.EncryptString("hunter2", Key, IV);
+			Assert.DoesNotContain("hunter2", strSecret);
+			Assert.NotEqual(strSecret, CryptoLib.EncryptString("hunter2", Key, IV));
+			Assert.Equal("hunter2", CryptoLib.DecryptString(strSecret, Key, IV));
+
+			byte[] abWrong = (byte[])Key.Clone();
+			abWrong[0] = 99;
+			Assert.ThrowsAny<CryptographicException>(() => CryptoLib.DecryptString(strSecret, abWrong, IV));
+		}
+	}
+
+	public class TRProgressBarTests
+	{
+		[Fact]
+		public void MinMaxAndValueKeepTheirOrder()
+		{
+			TRProgressBar pb = new TRProgressBar();
+			pb.Min = 150;
+			pb.Max = 200;
+			Assert.Throws<ApplicationException>(() => pb.Min = 201);
+			Assert.Throws<ApplicationException>(() => pb.Max = 0);
+			Assert.Throws<ApplicationException>(() => pb.Value = 201);
+			Assert.Throws<ApplicationException>(() => pb.Value = 149);
+			pb.Value = 175;
+			Assert.Equal(175, pb.Value);
+		}
+	}
+
+	public class RegTests
+	{
+		public RegTests() { Helpers.Ready(); }
+
+		private const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+
+		private static object RunValue()
+		{
+			using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(RunKey))
+			{
+				return rk.GetValue(Naming.AppName);
+			}
+		}
+
+		[Fact]
+		public void SetToRunStoresTheQuotedPathAndAStalePathIsRepaired()
+		{
+			string strPath = "\"" + System.Windows.Forms.Application.ExecutablePath + "\"";
+			Reg.SetNoRun();
+			Assert.False(Reg.IsSetToRun());
+			Reg.SetToRun();
+			Assert.Equal(strPath, RunValue());
+			using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(RunKey, true))
+			{
+				rk.SetValue(Naming.AppName, "\"/old/place.exe\"");
+			}
+			Assert.True(Reg.IsSetToRun());
+			Assert.Equal(strPath, RunValue());
+			Reg.SetNoRun();
+			Assert.Null(RunValue());
+		}
+	}
+}
