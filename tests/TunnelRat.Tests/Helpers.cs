@@ -69,22 +69,69 @@ namespace TunnelRat.Tests
 			return UStor;
 		}
 
+		private static TrayForm tfTray;
+
 		/// <summary>
-		/// The tray form that the program's singletons report to, its handle made on this thread.
+		/// The tray form that the program's singletons report to, running its message loop on a
+		/// thread of its own as Main runs it; a tray that was exited is started again.
 		/// </summary>
 		public static TrayForm Tray
 		{
 			get
 			{
+				if (tfTray != null && !tfTray.IsDisposed) return tfTray;
 				if (PersistentStorage.Instance.VPNname == "") Settings("Office VPN");
-				TrayForm tf = TrayForm.Instance;
-				IntPtr h = tf.Handle;
-				return tf;
+				typeof(TrayForm).GetField("pinstance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+				ManualResetEvent mreReady = new ManualResetEvent(false);
+				Thread t = new Thread(() =>
+				{
+					tfTray = TrayForm.Instance;
+					tfTray.Load += (o, e) => mreReady.Set();
+					Application.Run(tfTray);
+				});
+				t.Name = "UI";
+				t.IsBackground = true;
+				t.SetApartmentState(ApartmentState.STA);
+				t.Start();
+				mreReady.WaitOne(20000);
+				return tfTray;
 			}
 		}
 
 		/// <summary>
-		/// Pumps this thread's messages until the condition holds; false after the timeout.
+		/// Runs the action on the tray's thread, as a click there would.
+		/// </summary>
+		public static void OnTray(Action a)
+		{
+			Tray.Invoke((MethodInvoker)(() => a()));
+		}
+
+		/// <summary>
+		/// Clicks the tray menu's item, on the tray's thread.
+		/// </summary>
+		public static void Menu(string strItem)
+		{
+			OnTray(() => Field<MenuItem>(Tray, strItem).PerformClick());
+		}
+
+		/// <summary>
+		/// Calls a private handler, as the click on its control does.
+		/// </summary>
+		public static void Call(object o, string strMethod)
+		{
+			o.GetType().GetMethod(strMethod, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, new object[] { null, EventArgs.Empty });
+		}
+
+		/// <summary>
+		/// The text of the last balloon that the tray icon showed.
+		/// </summary>
+		public static string Balloon
+		{
+			get { return Field<NotifyIcon>(Tray.TrayIcon, "niIcon").BalloonTipText; }
+		}
+
+		/// <summary>
+		/// Waits, pumping this thread's messages, until the condition holds; false after the timeout.
 		/// </summary>
 		public static bool WaitFor(Func<bool> fCondition, int iMilliseconds = 15000)
 		{

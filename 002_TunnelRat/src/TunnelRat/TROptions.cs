@@ -888,8 +888,8 @@ namespace TunnelRat
         public void i_CFUButtonStatus(bool buttonEnabled)
         {
             // Callers may run off the UI thread. Invoke is synchronous, so the caller blocks until
-            // the UI thread has updated the button.
-            if (InvokeRequired)
+            // the UI thread has updated the button. A closed dialog has no handle to invoke on.
+            if (InvokeRequired && IsHandleCreated)
             {   // We're not in the UI thread, so we need to call Invoke
                 object[] paramArray = new object[1];
                 paramArray[0] = buttonEnabled;
