@@ -30,6 +30,7 @@ namespace TunnelRat.Tests
 			Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
 			// The per-user Run key that Windows always has.
 			Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
+			Phonebook(Office, Lab, Modem);
 			SolleTix.Log.Logfile = Path.Combine(Path.GetTempPath(), "tr-test-" + Process.GetCurrentProcess().Id + ".log");
 		}
 
@@ -152,14 +153,19 @@ namespace TunnelRat.Tests
 		}
 
 		/// <summary>
-		/// Answers the modal form with this caption once it opens, from another thread.
+		/// How many forms Answer has answered.
 		/// </summary>
-		public static Thread Answer(string strCaption, DialogResult dr, Action<Form> aBefore = null)
+		public static int Answered = 0;
+
+		/// <summary>
+		/// Answers the modal form with this caption if it opens within the wait, from another thread.
+		/// </summary>
+		public static Thread Answer(string strCaption, DialogResult dr, Action<Form> aBefore = null, int iWait = 20000)
 		{
 			Thread t = new Thread(() =>
 			{
 				Form f = null;
-				for (int i = 0; i < 1000 && f == null; i++)
+				for (DateTime dtEnd = DateTime.Now.AddMilliseconds(iWait); f == null && DateTime.Now < dtEnd; )
 				{
 					Thread.Sleep(20);
 					foreach (Form o in new System.Collections.ArrayList(Application.OpenForms))
@@ -174,6 +180,7 @@ namespace TunnelRat.Tests
 					if (aBefore != null) aBefore(f);
 					f.DialogResult = dr;
 				}));
+				Interlocked.Increment(ref Answered);
 			});
 			t.IsBackground = true;
 			t.Start();
@@ -185,18 +192,40 @@ namespace TunnelRat.Tests
 		/// </summary>
 		public static Process Start(string strArgs)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "TunnelRat.exe " + strArgs);
+			ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Folder, "TunnelRat"), "TunnelRat.exe " + strArgs);
 			psi.WorkingDirectory = Folder;
 			psi.UseShellExecute = false;
 			return Process.Start(psi);
 		}
 
-		public static void KillAll(string strName)
+		/// <summary>
+		/// The command lines of the running copies of the program, however they were started.
+		/// </summary>
+		public static System.Collections.Generic.Dictionary<int, string> Copies()
 		{
-			foreach (Process p in Process.GetProcessesByName(strName))
+			System.Collections.Generic.Dictionary<int, string> dCopies = new System.Collections.Generic.Dictionary<int, string>();
+			foreach (string strProc in Directory.GetDirectories("/proc"))
 			{
-				try { p.Kill(); p.WaitForExit(5000); } catch { }
+				int iPid;
+				if (!int.TryParse(Path.GetFileName(strProc), out iPid)) continue;
+				try
+				{
+					string strCmd = File.ReadAllText(strProc + "/cmdline").Replace('\0', ' ');
+					if (strCmd.Contains("TunnelRat.exe")) dCopies[iPid] = strCmd;
+				}
+				catch (IOException) { }
+				catch (UnauthorizedAccessException) { }
 			}
+			return dCopies;
+		}
+
+		public static void KillAll()
+		{
+			foreach (int iPid in Copies().Keys)
+			{
+				try { Process.GetProcessById(iPid).Kill(); } catch { }
+			}
+			WaitFor(() => Copies().Count == 0, 5000);
 		}
 	}
 }
