@@ -24,6 +24,19 @@ namespace JCMLib
 		private NotifyIcon niIcon = new NotifyIcon();
 		private string strTip = "";
 
+		/// <summary>
+		/// The tray icon goes away when the application exits.
+		/// </summary>
+		public NotifyIconEx()
+		{
+			Application.ApplicationExit += new EventHandler(OnApplicationExit);
+		}
+
+		private void OnApplicationExit(object sender, EventArgs e)
+		{
+			niIcon.Dispose();
+		}
+
 		public ContextMenu ContextMenu
 		{
 			get { return niIcon.ContextMenu; }

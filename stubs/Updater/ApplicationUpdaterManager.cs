@@ -140,7 +140,9 @@ namespace Microsoft.ApplicationBlocks.Updater
 					"\t\t<add key=\"ProcessId\" value=\"" + Process.GetCurrentProcess().Id + "\" />\n" +
 					"\t\t<add key=\"Downloads\" value=\"" + SecurityElement.Escape(string.Join(";", lstFolders.ToArray())) + "\" />\n" +
 					"\t</appSettings>\n</configuration>\n");
-				ProcessStartInfo psi = new ProcessStartInfo(strPostProcess);
+				// Under Mono it runs on the plain runtime, not under the program's process name,
+				// which the restarted program's one-instance check looks for.
+				ProcessStartInfo psi = Type.GetType("Mono.Runtime") == null ? new ProcessStartInfo(strPostProcess) : new ProcessStartInfo("mono", "\"" + strPostProcess + "\"");
 				psi.UseShellExecute = false;
 				psi.WorkingDirectory = ProgramFolder;
 				Process.Start(psi);
