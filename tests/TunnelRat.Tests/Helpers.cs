@@ -199,9 +199,21 @@ namespace TunnelRat.Tests
 		}
 
 		/// <summary>
+		/// Waits until no update check is running.
+		/// </summary>
+		public static void UpdaterIdle()
+		{
+			Assert.True(WaitFor(() =>
+			{
+				Thread t = Field<Thread>(TRUpdater.TRUpdater.Instance, "launcherThread");
+				return t == null || !t.IsAlive;
+			}, 30000));
+		}
+
+		/// <summary>
 		/// The command lines of the running copies of the program, however they were started.
 		/// </summary>
-		public static System.Collections.Generic.Dictionary<int, string> Copies()
+		public static System.Collections.Generic.Dictionary<int, string> Copies(string strExe = "TunnelRat.exe")
 		{
 			System.Collections.Generic.Dictionary<int, string> dCopies = new System.Collections.Generic.Dictionary<int, string>();
 			foreach (string strProc in Directory.GetDirectories("/proc"))
@@ -211,7 +223,7 @@ namespace TunnelRat.Tests
 				try
 				{
 					string strCmd = File.ReadAllText(strProc + "/cmdline").Replace('\0', ' ');
-					if (strCmd.Contains("TunnelRat.exe")) dCopies[iPid] = strCmd;
+					if (strCmd.Contains(strExe)) dCopies[iPid] = strCmd;
 				}
 				catch (IOException) { }
 				catch (UnauthorizedAccessException) { }
@@ -219,13 +231,13 @@ namespace TunnelRat.Tests
 			return dCopies;
 		}
 
-		public static void KillAll()
+		public static void KillAll(string strExe = "TunnelRat.exe")
 		{
-			foreach (int iPid in Copies().Keys)
+			foreach (int iPid in Copies(strExe).Keys)
 			{
 				try { Process.GetProcessById(iPid).Kill(); } catch { }
 			}
-			WaitFor(() => Copies().Count == 0, 5000);
+			WaitFor(() => Copies(strExe).Count == 0, 5000);
 		}
 	}
 }
