@@ -46,7 +46,16 @@ namespace TunnelRat.Tests
 		/// </summary>
 		public static void Phonebook(params string[] astrEntries)
 		{
-			File.WriteAllText(strPhonebook, string.Join("\n", astrEntries));
+			// Replaced in one step: the RAS stand-in reads it again on every call.
+			File.WriteAllText(strPhonebook + ".new", string.Join("\n", astrEntries));
+			if (File.Exists(strPhonebook))
+			{
+				File.Replace(strPhonebook + ".new", strPhonebook, null);
+			}
+			else
+			{
+				File.Move(strPhonebook + ".new", strPhonebook);
+			}
 		}
 
 		/// <summary>
@@ -67,6 +76,8 @@ namespace TunnelRat.Tests
 			UStor.StartMonitor = false;
 			UStor.AutoRun = false;
 			UStor.Hint = "";
+			// The Settings dialog reads the stored settings when it is made, so a new one is made.
+			typeof(TROptions).GetField("pinstance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 			return UStor;
 		}
 
@@ -104,7 +115,9 @@ namespace TunnelRat.Tests
 		/// </summary>
 		public static void OnTray(Action a)
 		{
-			Tray.Invoke((MethodInvoker)(() => a()));
+			IAsyncResult ar = Tray.BeginInvoke((MethodInvoker)(() => a()));
+			if (!ar.AsyncWaitHandle.WaitOne(60000)) throw new TimeoutException("The tray's thread is still busy");
+			Tray.EndInvoke(ar);
 		}
 
 		/// <summary>

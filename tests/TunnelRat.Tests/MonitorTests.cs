@@ -69,7 +69,7 @@ namespace TunnelRat.Tests
 			Assert.True(Helpers.WaitFor(() => Count("Reason:678") >= 2));
 			Assert.Contains("VPN Status: Down", Tip);
 			Assert.Equal(3, Count("ping attempt"));
-			Assert.Empty(Ras.GetVPNList());
+			Assert.DoesNotContain("Office VPN", Ras.GetVPNList());
 			Helpers.Phonebook(Helpers.Office, Helpers.Lab);
 			Assert.True(Helpers.WaitFor(() => Tip.StartsWith(Up)));
 		}

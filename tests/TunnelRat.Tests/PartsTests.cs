@@ -48,6 +48,25 @@ namespace TunnelRat.Tests
 		}
 	}
 
+	public class TRLogTests
+	{
+		[Fact]
+		public void AnImmediateRepeatOfABalloonIsSuppressed()
+		{
+			Helpers.Tray.ToString();
+			Helpers.Settings("Office VPN");
+			TRLog.ClearBalloon();
+			TRLog.TRLogInstance.ShowBalloon("first");
+			Assert.Equal("first", Helpers.Balloon);
+			Helpers.Tray.TrayIcon.ShowBalloon("", "other", JCMLib.NotifyIconEx.NotifyInfoFlags.Info, 1);
+			TRLog.TRLogInstance.ShowBalloon("first");
+			Assert.Equal("other", Helpers.Balloon);
+			TRLog.TRLogInstance.ShowBalloon("second");
+			TRLog.TRLogInstance.ShowBalloon("first");
+			Assert.Equal("first", Helpers.Balloon);
+		}
+	}
+
 	public class CryptoLibTests
 	{
 		private static readonly byte[] Key = new byte[24] {1,2,3,4,5,6,7,8,9,10,11,12,13,14,15,16,17,18,19,20,21,22,23,24};

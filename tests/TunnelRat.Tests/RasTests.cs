@@ -61,12 +61,18 @@ namespace TunnelRat.Tests
 		}
 
 		[Fact]
-		public void PingAnswersForALiveServerOnly()
+		public void PingAnswersForALiveServerOnlyAndAnEmptyHostIsTheVPNServer()
 		{
+			Helpers.Settings("Office VPN");
+			Assert.Equal(Ras.state.CONNECTED, Ras.Instance.Connect("Office VPN"));
 			Host host = new Host();
-			Assert.True(host.Ping("127.0.0.1", 2000));
-			Helpers.Phonebook(Helpers.Office.Replace("Online=1", "Online=0"));
-			Assert.False(host.Ping("127.0.0.1", 2000));
+			Assert.True(host.Ping("127.0.1.1", 2000));
+			Assert.True(host.Ping("", 2000));
+			Helpers.Phonebook(Helpers.Office.Replace("Online=1", "Online=0"), Helpers.Lab);
+			Assert.False(host.Ping("", 2000));
+			Assert.True(host.Ping("127.0.1.1", 2000));
+			Assert.False(host.Ping("no-such-host.invalid", 2000));
+			Ras.Instance.Disconnect("Office VPN");
 		}
 	}
 }
