@@ -67,11 +67,11 @@ namespace Microsoft.ApplicationBlocks.Updater
 		public Manifest[] CheckForUpdates()
 		{
 			string strManifest = ConfigurationManager.AppSettings["UpdaterManifest"];
-			if (strManifest == null || !File.Exists(Path.Combine(ProgramFolder, strManifest)))
+			if (strManifest == null || !File.Exists(strManifest = Path.Combine(ProgramFolder, strManifest)))
 			{
 				return new Manifest[0];
 			}
-			return new Manifest[] { Manifest.Load(Path.Combine(ProgramFolder, strManifest)) };
+			return new Manifest[] { Manifest.Load(strManifest) };
 		}
 
 		/// <summary>

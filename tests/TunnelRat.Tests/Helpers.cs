@@ -145,7 +145,8 @@ namespace TunnelRat.Tests
 		}
 
 		/// <summary>
-		/// Waits, pumping this thread's messages, until the condition holds; false after the timeout.
+		/// Waits until the condition holds; false after the timeout. The forms run on the tray's
+		/// thread, so this thread pumps no messages.
 		/// </summary>
 		public static bool WaitFor(Func<bool> fCondition, int iMilliseconds = 15000)
 		{
@@ -153,7 +154,6 @@ namespace TunnelRat.Tests
 			while (!fCondition())
 			{
 				if (DateTime.Now > dtEnd) return false;
-				Application.DoEvents();
 				Thread.Sleep(20);
 			}
 			return true;
@@ -161,8 +161,7 @@ namespace TunnelRat.Tests
 
 		public static T Field<T>(object o, string strName)
 		{
-			Type t = o as Type ?? o.GetType();
-			return (T)t.GetField(strName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o is Type ? null : o);
+			return (T)o.GetType().GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
 		}
 
 		/// <summary>

@@ -127,7 +127,7 @@ namespace TunnelRat.Tests
 		{
 			UStor.ShowBalloons = false;
 			Helpers.OnTray(() => TRLog.ClearBalloon());
-			Helpers.Tray.TrayIcon.ShowBalloon("", "before", JCMLib.NotifyIconEx.NotifyInfoFlags.Info, 1);
+			Helpers.OnTray(() => Helpers.Tray.TrayIcon.ShowBalloon("", "before", JCMLib.NotifyIconEx.NotifyInfoFlags.Info, 1));
 			Helpers.Menu("menuStart");
 			Assert.True(Helpers.WaitFor(() => Tip.StartsWith(Up)));
 			Assert.Equal("before", Helpers.Balloon);

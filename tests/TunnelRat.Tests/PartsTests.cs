@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using Microsoft.Win32;
 using SolleTix;
 using Xunit;
@@ -58,7 +57,7 @@ namespace TunnelRat.Tests
 			TRLog.ClearBalloon();
 			TRLog.TRLogInstance.ShowBalloon("first");
 			Assert.Equal("first", Helpers.Balloon);
-			Helpers.Tray.TrayIcon.ShowBalloon("", "other", JCMLib.NotifyIconEx.NotifyInfoFlags.Info, 1);
+			Helpers.OnTray(() => Helpers.Tray.TrayIcon.ShowBalloon("", "other", JCMLib.NotifyIconEx.NotifyInfoFlags.Info, 1));
 			TRLog.TRLogInstance.ShowBalloon("first");
 			Assert.Equal("other", Helpers.Balloon);
 			TRLog.TRLogInstance.ShowBalloon("second");
@@ -82,7 +81,11 @@ namespace TunnelRat.Tests
 
 			byte[] abWrong = (byte[])Key.Clone();
 			abWrong[0] = 99;
-			Assert.ThrowsAny<CryptographicException>(() => CryptoLib.DecryptString(strSecret, abWrong, IV));
+			// A wrong key mostly fails on the padding; now and then the padding passes by chance
+			// and the text that comes out is not the password.
+			string strWrong = null;
+			Exception ex = Record.Exception(() => strWrong = CryptoLib.DecryptString(strSecret, abWrong, IV));
+			Assert.True(ex != null || strWrong != "hunter2");
 		}
 	}
 
@@ -91,15 +94,19 @@ namespace TunnelRat.Tests
 		[Fact]
 		public void MinMaxAndValueKeepTheirOrder()
 		{
-			TRProgressBar pb = new TRProgressBar();
-			pb.Min = 150;
-			pb.Max = 200;
-			Assert.Throws<ApplicationException>(() => pb.Min = 201);
-			Assert.Throws<ApplicationException>(() => pb.Max = 0);
-			Assert.Throws<ApplicationException>(() => pb.Value = 201);
-			Assert.Throws<ApplicationException>(() => pb.Value = 149);
-			pb.Value = 175;
-			Assert.Equal(175, pb.Value);
+			// Made on the tray's thread: setting Value pumps the messages of the thread it runs on.
+			Helpers.OnTray(() =>
+			{
+				TRProgressBar pb = new TRProgressBar();
+				pb.Min = 150;
+				pb.Max = 200;
+				Assert.Throws<ApplicationException>(() => pb.Min = 201);
+				Assert.Throws<ApplicationException>(() => pb.Max = 0);
+				Assert.Throws<ApplicationException>(() => pb.Value = 201);
+				Assert.Throws<ApplicationException>(() => pb.Value = 149);
+				pb.Value = 175;
+				Assert.Equal(175, pb.Value);
+			});
 		}
 	}
 

@@ -88,7 +88,10 @@ namespace TunnelRat.Tests
 		[Fact]
 		public void ACheckThatAppliesNothingEnablesTheButtonAgain()
 		{
-			Button btn = Helpers.Field<Button>(TROptions.Instance, "btnCheckForUpdates");
+			// The dialog is made on the tray's thread, as the program makes it.
+			TROptions opts = null;
+			Helpers.OnTray(() => opts = TROptions.Instance);
+			Button btn = Helpers.Field<Button>(opts, "btnCheckForUpdates");
 			foreach (string strVersion in new[] { null, "1.0.4.99", "1.0.5.0" })
 			{
 				if (strVersion != null) Offer(strVersion);
@@ -101,7 +104,7 @@ namespace TunnelRat.Tests
 				{
 					Helpers.Answer("TunnelRat Updater", DialogResult.OK);
 				}
-				Helpers.OnTray(() => Helpers.Call(TROptions.Instance, "btnCheckForUpdates_Click"));
+				Helpers.OnTray(() => Helpers.Call(opts, "btnCheckForUpdates_Click"));
 				Assert.True(Helpers.WaitFor(() => btn.Enabled && Helpers.Answered > iAnswered));
 				Helpers.UpdaterIdle();
 			}
