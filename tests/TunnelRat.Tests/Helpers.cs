@@ -115,9 +115,10 @@ namespace TunnelRat.Tests
 		/// </summary>
 		public static void OnTray(Action a)
 		{
-			IAsyncResult ar = Tray.BeginInvoke((MethodInvoker)(() => a()));
+			TrayForm tf = Tray;
+			IAsyncResult ar = tf.BeginInvoke((MethodInvoker)(() => a()));
 			if (!ar.AsyncWaitHandle.WaitOne(60000)) throw new TimeoutException("The tray's thread is still busy");
-			Tray.EndInvoke(ar);
+			tf.EndInvoke(ar);
 		}
 
 		/// <summary>

@@ -143,6 +143,8 @@ namespace TunnelRat.Tests
 			Assert.Equal("TunnelRat is shutting down", Helpers.Field<NotifyIcon>(tf.TrayIcon, "niIcon").BalloonTipText);
 			Assert.True(Helpers.WaitFor(() => tf.IsDisposed));
 			Assert.False(TRMonitor.Instance.BRun);
+			// The aborted poll's last report reaches a tray whose window is gone.
+			TRMonitor.Instance.TRPoll();
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.ApplicationBlocks.Updater;
@@ -52,6 +53,19 @@ namespace TunnelRat.Tests
 				"<activation><task type=\"TRStart.TRStart, TRStart\" file=\"/bin/true\" /></activation></manifest>");
 		}
 
+		/// <summary>
+		/// Waits for an update window, not one closed by an earlier test, to say that it is done.
+		/// </summary>
+		private static TRUpdater.TRUpdateForm UpdateComplete()
+		{
+			Assert.True(Helpers.WaitFor(() =>
+			{
+				try { return !TRUpdater.TRUpdateForm.Instance.IsDisposed && Helpers.Field<Label>(TRUpdater.TRUpdateForm.Instance, "lblMessage").Text == "Update complete, Press OK to restart TunnelRat"; }
+				catch (ApplicationException) { return false; }
+			}, 30000));
+			return TRUpdater.TRUpdateForm.Instance;
+		}
+
 		private static XmlAttribute[] Attributes(string strXml)
 		{
 			XmlDocument xd = new XmlDocument();
@@ -77,15 +91,27 @@ namespace TunnelRat.Tests
 			Offer("1.0.5.0");
 			Helpers.Answer("TunnelRat Update", DialogResult.Yes);
 			TRUpdater.TRUpdater.Instance.CheckForUpdates(false);
-			Assert.True(Helpers.WaitFor(() =>
-			{
-				try { return Helpers.Field<Label>(TRUpdater.TRUpdateForm.Instance, "lblMessage").Text == "Update complete, Press OK to restart TunnelRat"; }
-				catch (ApplicationException) { return false; }
-			}, 30000));
+			UpdateComplete();
 			Assert.Equal("notes of 1.0.5.0", File.ReadAllText(Path.Combine(Helpers.Folder, "downloads", "TunnelRat-1.0.5.0", "notes.txt")));
 			Assert.True(File.Exists(Path.Combine(Helpers.Folder, "PostApplicationExitActivationProcess.exe.config")));
 			Assert.Single(Helpers.Copies("PostApplicationExitActivationProcess.exe"));
 			Helpers.OnTray(() => TRUpdater.TRUpdateForm.Instance.Close());
+		}
+
+		[Fact]
+		public void OKAfterACheckFromSettingsEndsTheTraysLoop()
+		{
+			Offer("1.0.5.0");
+			Thread tTray = null;
+			TROptions opts = null;
+			Helpers.OnTray(() => { tTray = Thread.CurrentThread; opts = TROptions.Instance; });
+			Helpers.Answer("TunnelRat Update", DialogResult.Yes);
+			Helpers.Tray.BeginInvoke((MethodInvoker)(() => Helpers.Field<MenuItem>(Helpers.Tray, "menuSettings").PerformClick()));
+			Assert.True(Helpers.WaitFor(() => opts.Visible));
+			opts.Invoke((MethodInvoker)(() => Helpers.Call(opts, "btnCheckForUpdates_Click")));
+			TRUpdater.TRUpdateForm truf = UpdateComplete();
+			truf.BeginInvoke((MethodInvoker)(() => Helpers.Call(truf, "btnOK_Click")));
+			Assert.True(tTray.Join(30000));
 		}
 
 		[Fact]

@@ -151,6 +151,13 @@ namespace TRUpdater
 			TRUpdater.Kill();
 			if (TRMonitor.IsCreated && TRMonitor.Instance.BRun)
 				TrayForm.Instance.StopMonitor(); //If the monitor is running need to close it down
+			// Under Mono an Exit inside the Settings dialog's modal loop ends only that loop, so an
+			// open dialog is closed with Abort and the tray exits once the dialog has returned.
+			if (TROptions.Instance.Modal)
+			{
+				TROptions.Instance.DialogResult = System.Windows.Forms.DialogResult.Abort;
+				return;
+			}
 			System.Windows.Forms.Application.Exit();
 		}
 		/// <summary>

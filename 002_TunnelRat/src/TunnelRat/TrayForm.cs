@@ -129,11 +129,12 @@ namespace TunnelRat
 
 		/// <summary>
 		/// Can be called from any thread. Off the UI thread it marshals through Invoke, which
-		/// blocks the caller until the UI thread has applied the update.
+		/// blocks the caller until the UI thread has applied the update. A form whose window is
+		/// gone (the poll ending after Exit) has no handle to invoke on.
 		/// </summary>
 		public void UpdateStatus(status nStatus, bool nBRun, bool nBError)
 		{
-			if(this.InvokeRequired)
+			if(this.InvokeRequired && this.IsHandleCreated)
 			{
 				object[] args = new object[]{nStatus, nBRun, nBError};
 				this.Invoke(new UpdateUIDelegate(this.UpdateUI), args);
@@ -235,7 +236,7 @@ namespace TunnelRat
 
 		public void wink(bool bwink)
 		{
-			if(this.InvokeRequired)
+			if(this.InvokeRequired && this.IsHandleCreated)
 			{
 				object[] args = new object[]{bwink};
 				this.Invoke(new pWinkDelegate(this.pWink), args);
@@ -618,6 +619,11 @@ namespace TunnelRat
 			if (!myTROptions.Visible)
 			{
 				myTROptions.ShowDialog(this);
+				// Abort is the update's shutdown, which waits for the dialog to return.
+				if (myTROptions.DialogResult == DialogResult.Abort)
+				{
+					Application.Exit();
+				}
 			}
 			myTROptions.Activate();
 		}
