@@ -44,6 +44,7 @@
 #define RASCM_Domain 4
 #define INTERNET_CONNECTION_LAN 2
 #define INTERNET_CONNECTION_OFFLINE 32
+#define INTERNET_RAS_INSTALLED 16
 #define MAX_ENTRIES 64
 
 #pragma pack(push, 4)
@@ -435,6 +436,7 @@ int InternetGetConnectedState(int *flags, int reserved)
 				up = 1;
 		freeifaddrs(addrs);
 	}
-	*flags = up ? INTERNET_CONNECTION_LAN : INTERNET_CONNECTION_OFFLINE;
+	/* This library is the remote access service, so it is installed. */
+	*flags = (up ? INTERNET_CONNECTION_LAN : INTERNET_CONNECTION_OFFLINE) | INTERNET_RAS_INSTALLED;
 	return up;
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Text;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using SolleTix;
 using Xunit;
@@ -18,11 +21,13 @@ namespace TunnelRat.Tests
 			Assert.Equal(logLevel.Warn, Log.LogLevel);
 			Log.write(logLevel.Debug, "dropped debug");
 			Log.write(logLevel.Info, "kept info");
+			Log.write(logLevel.Error, "kept error");
 			Log.sLogLevel = "None";
 			Log.write(logLevel.Info, "dropped at none");
 			string strLog = File.ReadAllText(Log.Logfile);
 			Assert.DoesNotContain("dropped", strLog);
 			Assert.Contains(" I kept info", strLog);
+			Assert.Contains(" E kept error", strLog);
 		}
 
 		[Fact]
@@ -107,6 +112,41 @@ namespace TunnelRat.Tests
 				pb.Value = 175;
 				Assert.Equal(175, pb.Value);
 			});
+		}
+
+		[Fact]
+		public void TheTextIsTheValuesShareOfMax()
+		{
+			Helpers.OnTray(() =>
+			{
+				Form f = new Form();
+				TRProgressBar pbOf200 = new TRProgressBar();
+				TRProgressBar pbOf100 = new TRProgressBar();
+				pbOf100.Top = 30;
+				f.Controls.Add(pbOf200);
+				f.Controls.Add(pbOf100);
+				f.Show();
+				pbOf200.Max = 200;
+				pbOf200.Value = 100;
+				pbOf100.Value = 50;
+				Assert.Equal(Drawn(pbOf100), Drawn(pbOf200));
+				pbOf100.Value = 60;
+				Assert.NotEqual(Drawn(pbOf100), Drawn(pbOf200));
+				f.Close();
+			});
+		}
+
+		private static string Drawn(Control c)
+		{
+			using (Bitmap bm = new Bitmap(c.Width, c.Height))
+			{
+				c.DrawToBitmap(bm, new Rectangle(0, 0, c.Width, c.Height));
+				StringBuilder sb = new StringBuilder();
+				for (int y = 0; y < bm.Height; y++)
+					for (int x = 0; x < bm.Width; x++)
+						sb.Append(bm.GetPixel(x, y).ToArgb()).Append(',');
+				return sb.ToString();
+			}
 		}
 	}
 

@@ -43,6 +43,13 @@ namespace TunnelRat.Tests
 			Ras.Instance.Disconnect("Office VPN");
 			Assert.Equal(Ras.state.FAILED, Ras.Instance.Status("Office VPN"));
 			Assert.Empty(Ras.GetVPNList());
+
+			// Another entry than the stored one is dialled with its own saved credentials.
+			PersistentStorage.Instance.UseSavedCredentials = true;
+			Assert.Equal(Ras.state.CONNECTED, Ras.Instance.Connect("Lab VPN"));
+			Assert.Equal(new[] { "Lab VPN" }, Ras.GetVPNList());
+			Assert.Equal("127.0.1.1", Ras.Instance.ServerIPAddress);
+			Ras.Instance.Disconnect("Lab VPN");
 		}
 
 		[Fact]

@@ -118,13 +118,21 @@ namespace TunnelRat.Tests
 		[Fact]
 		public void CancelStoresNothing()
 		{
+			string strShown = null;
 			Helpers.Answer("TunnelRat Settings", DialogResult.Cancel, f =>
 			{
 				Helpers.Field<NumericUpDown>(f, "nudPollingInterval").Value = 77;
+				Helpers.Field<ComboBox>(f, "cmbVPNname").SelectedItem = "Lab VPN";
+				strShown = Helpers.Field<TextBox>(f, "txtVPNUserName").Text;
 				Helpers.Call(f, "btnCancel_Click");
 			});
 			Helpers.Menu("menuSettings");
-			Assert.Equal(1, Stored().PollingInterval);
+			Assert.Equal("bob", strShown);
+			PersistentStorage psRead = Stored();
+			Assert.Equal(1, psRead.PollingInterval);
+			Assert.Equal("alice", psRead.VPNUserName);
+			Assert.Equal("secret", psRead.VPNPassword);
+			Assert.Equal("", psRead.VPNDomain);
 		}
 
 		[Fact]

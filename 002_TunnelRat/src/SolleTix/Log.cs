@@ -28,6 +28,7 @@ namespace SolleTix
 	/// </summary>
 	private static string sLogfile = Application.StartupPath + "\\" + TunnelRat.Naming.AppName + ".log";
 	private static Hashtable smap;
+	private static readonly object LogLock = new object();
 
 	#endregion
 
@@ -108,29 +109,38 @@ namespace SolleTix
 		    }
 
 		// Compares the numeric values of logLevel, so which levels pass depends on the order in
-		// which logLevel declares its members.
-		if (ml >= LogLevel)  
+		// which logLevel declares its members. Errors, like All, are written at every level but
+		// None.
+		if (ml >= LogLevel || (ml == logLevel.Error && LogLevel != logLevel.None))  
 		    {
-			try
+			// One thread at a time: the file is opened for writing by one writer only.
+			lock (LogLock)
 			    {
-				// The file is opened and closed for each message, so it is not held between
-				// writes. A write failure goes to the console and drops the message.
-				sw = File.AppendText(Logfile);
-
-				sw.Write(DateTime.Now);
-				sw.Write(msgLevelName);
-				// Thread names are only added at Debug level; an unnamed thread gives just ": ".
-				if (LogLevel == logLevel.Debug) 
+				try
 				    {
-					sw.Write(Thread.CurrentThread.Name + ": ");
+					// The file is opened and closed for each message, so it is not held between
+					// writes. A write failure goes to the console and drops the message.
+					sw = File.AppendText(Logfile);
+					try
+					    {
+						sw.Write(DateTime.Now);
+						sw.Write(msgLevelName);
+						// Thread names are only added at Debug level; an unnamed thread gives just ": ".
+						if (LogLevel == logLevel.Debug) 
+						    {
+							sw.Write(Thread.CurrentThread.Name + ": ");
+						    }
+						sw.WriteLine(sMessage);
+					    }
+					finally
+					    {
+						sw.Close();
+					    }
 				    }
-				sw.WriteLine(sMessage);
-
-				sw.Close();
-			    }
-			catch (Exception e)
-			    {
-				Console.WriteLine("Logging Error: " + e);
+				catch (Exception e)
+				    {
+					Console.WriteLine("Logging Error: " + e);
+				    }
 			    }
 		    }
 	}

@@ -32,8 +32,8 @@ namespace TRUpdater
             remove { t -= value; }
         }
         /// <summary>
-        /// Handlers attached by CheckForUpdates and TRUpdater_NoUpdatesFound change this field
-        /// directly, not through the event accessors.
+        /// CheckForUpdates and TRUpdater_NoUpdatesFound change this field through the event
+        /// accessors, so a change on one thread is not lost to one on another.
         /// </summary>
         NoUpdatesFoundHandler t;
         private static TRUpdater instance = null;
@@ -266,10 +266,13 @@ namespace TRUpdater
         /// <param name="notifyNoUpdates">Whether the updater form will notify the user if no updates are found</param>
         public void CheckForUpdates(bool notifyNoUpdates)
         {
-            // Each call with true adds one more copy of the handler. Each firing removes only one
-            // copy, so a check that finds updates leaves the copy attached for a later run.
+            // A copy left attached by an earlier call is removed first, so one notice comes
+            // however many checks asked for it.
             if (notifyNoUpdates)
-                t += new NoUpdatesFoundHandler(TRUpdater_NoUpdatesFound);
+            {
+                NoUpdatesFound -= new NoUpdatesFoundHandler(TRUpdater_NoUpdatesFound);
+                NoUpdatesFound += new NoUpdatesFoundHandler(TRUpdater_NoUpdatesFound);
+            }
             ThreadStart ts = new ThreadStart(CheckAndUpdate);
             // Overwrites the previous reference, so Kill can abort only the most recently started
             // check.
@@ -281,7 +284,7 @@ namespace TRUpdater
         private void TRUpdater_NoUpdatesFound()
         {
             // Removed before the box is shown, so the notice comes once per subscription.
-            t -= new NoUpdatesFoundHandler(TRUpdater_NoUpdatesFound);
+            NoUpdatesFound -= new NoUpdatesFoundHandler(TRUpdater_NoUpdatesFound);
             MessageBox.Show("No Updates Found", "TunnelRat Updater");
         }
         /// <summary>

@@ -83,7 +83,9 @@ namespace TunnelRat
             }
 
             // The native call runs on its own thread so Ping can give up after the timeout even if
-            // the call blocks.
+            // the call blocks. The flag is cleared first, so a thread that is aborted before it
+            // starts leaves no earlier call's response behind.
+            GotResponse = false;
             Thread TRP = new Thread(new ThreadStart(TRPing));
             TRP.Name = Naming.GetUniqueName("TRPing");
             TRP.IsBackground = true;
@@ -93,7 +95,7 @@ namespace TunnelRat
             TRP.Join(timeout);
             if (TRP.IsAlive)
             {
-                // TRPing clears the flag before calling, so an abort during the call leaves
+                // The flag was cleared before the call, so an abort during the call leaves
                 // GotResponse false.
                 TRP.Abort();
             }

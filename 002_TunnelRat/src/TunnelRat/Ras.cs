@@ -212,7 +212,7 @@ namespace TunnelRat
             par.szPhoneNumber = "";
             par.szCallbackNumber = "";
 
-            LoadCredentials();
+            LoadCredentials(UStor.VPNname);
            
         }
 
@@ -247,19 +247,19 @@ namespace TunnelRat
 
         /// <summary>
         /// Credential fields are reset to null first, so a value from an earlier call never leaks
-        /// into this dial. Saved credentials replace all three fields together; configured ones
-        /// fill only the fields that are non-empty.
+        /// into this dial. Saved credentials, those of the entry strVPN, replace all three fields
+        /// together; configured ones fill only the fields that are non-empty.
         /// </summary>
-        void LoadCredentials()
+        void LoadCredentials(String strVPN)
         {
-            par.szEntryName = UStor.VPNname;
+            par.szEntryName = strVPN;
             par.szUserName = null;
             par.szPassword = null;
             par.szDomain = null;
 
             if (UStor.UseSavedCredentials)
             {
-                RASCREDENTIALS Creds = GetSavedCredentials(UStor.VPNname);
+                RASCREDENTIALS Creds = GetSavedCredentials(strVPN);
                 if (Creds.dwSize != 0)
                 {
                     par.szUserName = Creds.szUserName;
@@ -270,7 +270,7 @@ namespace TunnelRat
                 {
                     // Failing to read saved credentials does not stop the dial; RasDial is then
                     // given null user, password and domain.
-                    SolleTix.Log.write(logLevel.Error, "Unable to get credentials for " + UStor.VPNname);
+                    SolleTix.Log.write(logLevel.Error, "Unable to get credentials for " + strVPN);
                 }
             }
             else
@@ -298,10 +298,8 @@ namespace TunnelRat
                 IntPtr RasHandle = IntPtr.Zero;
                 IntPtr notifier = IntPtr.Zero;
 
-                // Credentials are reloaded on every dial so that changes in storage take effect,
-                // but this also resets szEntryName from storage. strVPN is therefore overridden by
-                // UStor.VPNname when the two differ.
-                LoadCredentials();
+                // Credentials are reloaded on every dial so that changes in storage take effect.
+                LoadCredentials(strVPN);
 
                 // A dwNotifierType of -1 with a zero notifier pointer makes RasDial synchronous,
                 // so the call returns only when the dial has finished or failed. A null phonebook

@@ -373,9 +373,8 @@ namespace TunnelRat
 			if (net == true)
 			{			 
 				Log.write(logLevel.Debug, "Internet Configuration Located");
-				// This OR is always positive, so any successful connected-state call counts as
-				// configured.
-				if ((flags | INTERNET_RAS_INSTALLED) > 0)
+				// Configured only where the connected-state flags say remote access is installed.
+				if ((flags & INTERNET_RAS_INSTALLED) > 0)
 				{
 					return true;
 				}

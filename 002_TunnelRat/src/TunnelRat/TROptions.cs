@@ -128,7 +128,7 @@ namespace TunnelRat
                     UStor.VPNname = strVPN;
                     cmbVPNname.Text = strVPN;
                     //Try checking for stored password
-                    PopulateCredentials(strVPN);
+                    PopulateCredentials(strVPN, true);
                 }
                 else if (strVPNHint != String.Empty)
                 {
@@ -136,7 +136,7 @@ namespace TunnelRat
                     //this is your vpn connection
                     UStor.VPNname = strVPNHint;
                     cmbVPNname.Text = strVPNHint;
-                    PopulateCredentials(strVPNHint);
+                    PopulateCredentials(strVPNHint, true);
                 }
             }
         }
@@ -144,19 +144,23 @@ namespace TunnelRat
         // populate credentials from saved
         // </summary>
         // <param name="strVPN">The name of the VPN connection</param>
-        private void PopulateCredentials (String strVPN)
+        // <param name="bStore">Whether they are stored too, or only shown until the settings are saved</param>
+        private void PopulateCredentials (String strVPN, bool bStore)
         {
             Ras.RASCREDENTIALS Creds = Ras.Instance.GetSavedCredentials ( strVPN);
             // A dwSize of 0 means no saved credentials came back, so the stored and displayed
             // values are left as they are.
             if (Creds.dwSize != 0)
             {
-                UStor.VPNUserName = Creds.szUserName;
-                UStor.VPNDomain = Creds.szDomain;
-                UStor.VPNPassword = Creds.szPassword;
-                txtVPNUserName.Text = UStor.VPNUserName;
-                txtVPNDomain.Text = UStor.VPNDomain;
-                txtVPNPassword.Text = UStor.VPNPassword;
+                if (bStore)
+                {
+                    UStor.VPNUserName = Creds.szUserName;
+                    UStor.VPNDomain = Creds.szDomain;
+                    UStor.VPNPassword = Creds.szPassword;
+                }
+                txtVPNUserName.Text = Creds.szUserName;
+                txtVPNDomain.Text = Creds.szDomain;
+                txtVPNPassword.Text = Creds.szPassword;
             }
         }
         /// <summary>
@@ -854,12 +858,12 @@ namespace TunnelRat
         }
 
         /// <summary>
-        /// This writes the selected entry's saved credentials into UStor straight away, and Cancel
-        /// does not undo that.
+        /// This shows the selected entry's saved credentials; they are stored only when the
+        /// settings are saved, so Cancel leaves the stored ones as they were.
         /// </summary>
         private void cmbVPNname_SelectedIndexChanged(object sender, System.EventArgs e)
         {
-            PopulateCredentials( cmbVPNname.Text );
+            PopulateCredentials( cmbVPNname.Text, false );
         }
         /// <summary>
         /// Hint is static and lives in PersistentStorage, so it can be set before any form exists.
@@ -925,8 +929,11 @@ namespace TunnelRat
         {
             Process.Start(linkWebSite.Text);
             linkWebSite.Enabled = false;
-            // This blocks the UI thread for 1500 ms while the link is disabled.
+            linkWebSite.Refresh();
+            // This blocks the UI thread for 1500 ms while the link is disabled; the clicks
+            // queued meanwhile reach the disabled link and are dropped.
             System.Threading.Thread.Sleep(1500);
+            Application.DoEvents();
             linkWebSite.Enabled = true;
         }
 

@@ -88,6 +88,8 @@ namespace TunnelRat
 				// Keeping Max at 1 or more means Drawbar never divides by zero.
 				if (value < 1)
 					throw new ApplicationException("Max cannot be less than 1");
+				if (value < pMin || value < pValue)
+					throw new ApplicationException("Max cannot be less than Min or Value");
 				pMax = value;
 				pMaxDefault = false;
 			}
@@ -165,9 +167,11 @@ namespace TunnelRat
 			// Scaled against Max only; Value 40, Max 100 and a width of 332 give 132 pixels after
 			// truncation.
 			barWidth = (int)( (float)this.pValue / (float)this.pMax  *iWidth);
+			// The same share of Max in whole percent, so Value 100 of Max 200 reads 50%.
+			string strPercent = this.pValue * 100 / this.pMax + "%";
 
 
-			stringsize = e.Graphics.MeasureString(this.Value +"%", this.Font);
+			stringsize = e.Graphics.MeasureString(strPercent, this.Font);
 
 			Brush fontBrush = new SolidBrush(pTextColor);
 			Brush barBrush = new SolidBrush(pBarColor);
@@ -175,7 +179,7 @@ namespace TunnelRat
 
 			e.Graphics.FillRectangle(fillBrush,iBorderThickness ,iBorderThickness  , iWidth , this.Height);
 			e.Graphics.FillRectangle(barBrush, iBorderThickness, iBorderThickness , barWidth  , this.Height);
-			e.Graphics.DrawString(this.Value +"%", this.Font ,fontBrush , (float)((float)iWidth/2 - (stringsize.Width/2)) , (float)((float)iHeight/2 - (stringsize.Height*(0.8f))/2) );
+			e.Graphics.DrawString(strPercent, this.Font ,fontBrush , (float)((float)iWidth/2 - (stringsize.Width/2)) , (float)((float)iHeight/2 - (stringsize.Height*(0.8f))/2) );
 			fontBrush.Dispose();
 			barBrush.Dispose();
 			fillBrush.Dispose();

@@ -481,7 +481,8 @@ namespace TunnelRat
 						if(AllProcesses[i].Id != me.Id)
 						{
 							AllProcesses[i].CloseMainWindow(); //bring out the correct app behavior
-							AllProcesses[i].Kill();
+							// A copy that exits on the close has nothing left to kill.
+							try { AllProcesses[i].Kill(); } catch (InvalidOperationException) { }
 							Thread.Sleep(2000);
 						}
 					}
