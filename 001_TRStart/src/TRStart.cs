@@ -16,7 +16,7 @@ namespace TRStart
 
 		
 		string file = string.Empty;
-		string parameters = string.Empty;
+		string parameters = "-s";
 		
 		public TRStart()
 		{
@@ -33,7 +33,7 @@ namespace TRStart
 			    Process pTR = new Process();
                 pTR.StartInfo.FileName = file;
                 pTR.StartInfo.CreateNoWindow = true;
-                pTR.StartInfo.Arguments = "-s";
+                pTR.StartInfo.Arguments = parameters;
                 pTR.Start();
 			
 		}

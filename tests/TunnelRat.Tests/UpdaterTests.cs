@@ -79,6 +79,8 @@ namespace TunnelRat.Tests
 			TRStart.TRStart trs = new TRStart.TRStart();
 			Assert.Throws<ArgumentException>(() => trs.Init(new ActivationProcessorProviderData(Attributes("<task parameters=\"x\" />")), new UpdaterTask()));
 
+			// A new processor for each task, as the post-exit process makes one.
+			trs = new TRStart.TRStart();
 			trs.Init(new ActivationProcessorProviderData(Attributes("<task file=\"" + Path.Combine(Helpers.Folder, "TunnelRat.exe") + "\" />")), new UpdaterTask());
 			trs.PrepareExecution();
 			trs.Execute();
