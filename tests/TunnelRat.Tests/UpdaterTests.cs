@@ -29,7 +29,7 @@ namespace TunnelRat.Tests
 			Helpers.UpdaterIdle();
 			// A declined update leaves the "No Updates Found" notice attached for the next check,
 			// whose box nobody here would answer.
-			typeof(TRUpdater.TRUpdater).GetField("t", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(TRUpdater.TRUpdater.Instance, null);
+			typeof(TRUpdater.TRUpdater).GetField("noUpdatesFound", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(TRUpdater.TRUpdater.Instance, null);
 			Helpers.KillAll("PostApplicationExitActivationProcess.exe");
 			Helpers.KillAll();
 			foreach (string strPath in new[] { Updates, Path.Combine(Helpers.Folder, "downloads") })

@@ -27,15 +27,15 @@ namespace TRUpdater
             // The synchronized accessors lock on this instance while a handler is added or
             // removed.
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { t += value; }
+            add { noUpdatesFound += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { t -= value; }
+            remove { noUpdatesFound -= value; }
         }
         /// <summary>
         /// CheckForUpdates and TRUpdater_NoUpdatesFound change this field through the event
         /// accessors, so a change on one thread is not lost to one on another.
         /// </summary>
-        NoUpdatesFoundHandler t;
+        NoUpdatesFoundHandler noUpdatesFound;
         private static TRUpdater instance = null;
         Thread launcherThread = null;
         int manifestDownloaded = 0;
@@ -185,8 +185,8 @@ namespace TRUpdater
                     SolleTix.Log.write(SolleTix.logLevel.Debug, "No updates to apply");
                     // Handlers run on this thread, so a message box shown by one holds the mutex
                     // until it is closed.
-                    if (t != null)
-                        t();
+                    if (noUpdatesFound != null)
+                        noUpdatesFound();
                 }
                 SolleTix.Log.write(SolleTix.logLevel.Debug, "Updater ending");
                 // Keeps the mutex held 3 seconds longer, so a new check cannot begin right away.
@@ -308,15 +308,11 @@ namespace TRUpdater
         public static void DeleteFiles()
         {
 
-            String strFileName;
+            String[] strPostExitFiles = new String[2] {"PostApplicationExitActivationProcess.exe.config", "PostApplicationExitActivationProcess.exe"};
 
 
-            String[] botTasks = new String[2] {"PostApplicationExitActivationProcess.exe.config", "PostApplicationExitActivationProcess.exe"};
-
-
-            foreach (String fileName in botTasks)
+            foreach (String strFileName in strPostExitFiles)
             {
-                strFileName = fileName;
                 if (File.Exists(strFileName))
                 {
                     try

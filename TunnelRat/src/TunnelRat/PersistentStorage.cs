@@ -24,7 +24,7 @@ namespace TunnelRat {
 			this.GetOptions();
 		}
 
-		#region new method
+		#region Properties
 		public string VPNname {
 			get { lock(prop) {return this.userOptions.strVPNname;}}
 			set { lock(prop) 

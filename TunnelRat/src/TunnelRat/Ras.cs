@@ -632,7 +632,7 @@ namespace TunnelRat
             UInt32 lpCb = (UInt32)Marshal.SizeOf(typeof(RASENTRY));
             RasEntry.dwSize = lpCb;
             UInt32 lpcbDeviceInfo = 0;
-            byte lpbDevicenfo = 0;
+            byte lpbDeviceInfo = 0;
             int iRC = -1;
 
 
@@ -642,7 +642,7 @@ namespace TunnelRat
                     strEntry,
                     ref RasEntry,
                     ref lpCb,
-                    ref lpbDevicenfo,
+                    ref lpbDeviceInfo,
                     ref lpcbDeviceInfo
                     );
             }
@@ -667,7 +667,7 @@ namespace TunnelRat
             UInt32 lpCb = (UInt32)Marshal.SizeOf(typeof(RASENTRY));
             RasEntry.dwSize = lpCb;
             UInt32 lpcbDeviceInfo = 0;
-            byte lpbDevicenfo = 0;
+            byte lpbDeviceInfo = 0;
             int iRC = -1;
 
 
@@ -677,7 +677,7 @@ namespace TunnelRat
                 strEntry,
                 ref RasEntry,
                 ref lpCb,
-                ref lpbDevicenfo,
+                ref lpbDeviceInfo,
                 ref lpcbDeviceInfo
                 );
             }

@@ -195,7 +195,7 @@ namespace TunnelRat
         private System.Windows.Forms.TabPage tabVPN;
         private System.Windows.Forms.TabPage tabPolling;
         private System.Windows.Forms.TabPage tabLogging;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblDomain;
         private System.Windows.Forms.Label lblPollingDescription;
         private System.Windows.Forms.Label lblTimeoutDescription;
         private System.Windows.Forms.ComboBox cmbLoggingLevel;
@@ -208,7 +208,7 @@ namespace TunnelRat
         private System.Windows.Forms.TextBox txtVPNPassword;
         private System.Windows.Forms.TextBox txtVPNDomain;
         private System.Windows.Forms.CheckBox chkUseSavedCredentials;
-        private System.Windows.Forms.Label txtVPNHelp;
+        private System.Windows.Forms.Label lblVPNHelp;
         private System.Windows.Forms.GroupBox grpCredentials;
         private System.Windows.Forms.CheckBox chkShowBalloons;
         private System.Windows.Forms.TabPage tabStartup;
@@ -249,9 +249,9 @@ namespace TunnelRat
             this.tabOptions = new System.Windows.Forms.TabControl();
             this.tabVPN = new System.Windows.Forms.TabPage();
             this.chkUseSavedCredentials = new System.Windows.Forms.CheckBox();
-            this.txtVPNHelp = new System.Windows.Forms.Label();
+            this.lblVPNHelp = new System.Windows.Forms.Label();
             this.txtVPNDomain = new System.Windows.Forms.TextBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblDomain = new System.Windows.Forms.Label();
             this.grpCredentials = new System.Windows.Forms.GroupBox();
             this.tabStartup = new System.Windows.Forms.TabPage();
             this.chkStartMonitor = new System.Windows.Forms.CheckBox();
@@ -452,7 +452,7 @@ namespace TunnelRat
             // tabVPN
             // 
             this.tabVPN.Controls.Add(this.chkUseSavedCredentials);
-            this.tabVPN.Controls.Add(this.txtVPNHelp);
+            this.tabVPN.Controls.Add(this.lblVPNHelp);
             this.tabVPN.Controls.Add(this.lblUserID);
             this.tabVPN.Controls.Add(this.txtVPNPassword);
             this.tabVPN.Controls.Add(this.lblVPNname);
@@ -460,7 +460,7 @@ namespace TunnelRat
             this.tabVPN.Controls.Add(this.cmbVPNname);
             this.tabVPN.Controls.Add(this.lblPassword);
             this.tabVPN.Controls.Add(this.txtVPNDomain);
-            this.tabVPN.Controls.Add(this.label1);
+            this.tabVPN.Controls.Add(this.lblDomain);
             this.tabVPN.Controls.Add(this.grpCredentials);
             this.tabVPN.Location = new System.Drawing.Point(4, 22);
             this.tabVPN.Name = "tabVPN";
@@ -477,14 +477,14 @@ namespace TunnelRat
             this.chkUseSavedCredentials.Text = "Use credentials saved in your vpn setup";
             this.chkUseSavedCredentials.CheckedChanged += new System.EventHandler(this.chkUseSavedCredentials_CheckedChanged);
             // 
-            // txtVPNHelp
+            // lblVPNHelp
             // 
-            this.txtVPNHelp.Font = new System.Drawing.Font("Arial", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.World, 0);
-            this.txtVPNHelp.Location = new System.Drawing.Point(72, 200);
-            this.txtVPNHelp.Name = "txtVPNHelp";
-            this.txtVPNHelp.Size = new System.Drawing.Size(248, 40);
-            this.txtVPNHelp.TabIndex = 9;
-            this.txtVPNHelp.Text = "User Name, Pasword, and Domain are optional.  If left blank, your current login c" +
+            this.lblVPNHelp.Font = new System.Drawing.Font("Arial", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.World, 0);
+            this.lblVPNHelp.Location = new System.Drawing.Point(72, 200);
+            this.lblVPNHelp.Name = "lblVPNHelp";
+            this.lblVPNHelp.Size = new System.Drawing.Size(248, 40);
+            this.lblVPNHelp.TabIndex = 9;
+            this.lblVPNHelp.Text = "User Name, Pasword, and Domain are optional.  If left blank, your current login c" +
                 "redentials will be used";
             // 
             // txtVPNDomain
@@ -496,14 +496,14 @@ namespace TunnelRat
             this.txtVPNDomain.TabIndex = 11;
             this.txtVPNDomain.Text = "";
             // 
-            // label1
+            // lblDomain
             // 
-            this.label1.Location = new System.Drawing.Point(72, 152);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(72, 24);
-            this.label1.TabIndex = 1;
-            this.label1.Text = "Domain";
-            this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.lblDomain.Location = new System.Drawing.Point(72, 152);
+            this.lblDomain.Name = "lblDomain";
+            this.lblDomain.Size = new System.Drawing.Size(72, 24);
+            this.lblDomain.TabIndex = 1;
+            this.lblDomain.Text = "Domain";
+            this.lblDomain.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // grpCredentials
             // 

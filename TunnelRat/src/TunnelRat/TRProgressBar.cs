@@ -10,7 +10,7 @@ namespace TunnelRat
 	/// </summary>
 	public class TRProgressBar : System.Windows.Forms.UserControl
 	{
-		private Panel bPanel;
+		private Panel pnlBorder;
 		private int iWidth;
 		private int iHeight;
 		private int iBorderThickness;	
@@ -136,18 +136,18 @@ namespace TunnelRat
 		{
 			base.OnLoad (e);
 
-			bPanel = new Panel();
-			bPanel.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D ;
-			bPanel.Size = this.Size ;
+			pnlBorder = new Panel();
+			pnlBorder.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D ;
+			pnlBorder.Size = this.Size ;
 			
-			this.Controls.Add(bPanel);
-			bPanel.BackColor = System.Drawing.Color.Transparent;
-			bPanel.Show();
+			this.Controls.Add(pnlBorder);
+			pnlBorder.BackColor = System.Drawing.Color.Transparent;
+			pnlBorder.Show();
 
 			// Drawing sizes are read only here, so before OnLoad they are zero and the bar draws
 			// nothing.
-			iHeight = bPanel.ClientSize.Height ;
-			iWidth = bPanel.ClientSize.Width;
+			iHeight = pnlBorder.ClientSize.Height ;
+			iWidth = pnlBorder.ClientSize.Width;
 			
 			// Half the height taken by the 3D border; a 24-pixel control with a 20-pixel client
 			// area gives 2.
