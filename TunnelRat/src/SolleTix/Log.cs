@@ -211,12 +211,10 @@ namespace SolleTix
 
 			// Lower-casing makes "DEBUG" and "Debug" match. A null value throws here.
 			String sLLVal = value.ToLower();
-			
-			Object sLL = sLLVal;
 
-			if ( sLL != null )  
+			if ( sLLVal != null )  
 			    {
-				Object oLL = smap[sLL];
+				Object oLL = smap[sLLVal];
 				if ( oLL != null )   
 				    {
 					switch((int)oLL)

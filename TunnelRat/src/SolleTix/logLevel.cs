@@ -7,26 +7,26 @@ namespace SolleTix
 		/// <summary>
 		/// Debug information is sent as defined by debug, trace apis
 		/// </summary>
-		Debug = (uint) 10,
+		Debug = 10,
 		/// <summary>
 		/// Errors
 		/// </summary>
-		Error = (uint) 20,
+		Error = 20,
 		/// <summary>
 		/// Warnings
 		/// </summary>
-		Warn	 = (uint) 30,
+		Warn	 = 30,
 		/// <summary>
 		/// Informational events
 		/// </summary>
-		Info = (uint) 40,
+		Info = 40,
 		/// <summary>
 		/// Eventing used when an event when happen to to specify the capture level all
 		/// </summary>
-		All = (uint) 100,
+		All = 100,
 		/// <summary>
 		/// Eventing used when an event when happen to to specify the capture level of none
 		/// </summary>
-		None = (uint) 1000
+		None = 1000
 	};
 }

@@ -69,12 +69,11 @@ namespace TunnelRat
                     // padding. Exceptions reach the caller after ms is closed.
                     byte[] Buffer = Convert.FromBase64String(EncryptedValue);
                     ms = new MemoryStream(Buffer);
-                    int BufferSize = Buffer.Length;
                     RijndaelManaged RMCrypto = new RijndaelManaged();
                     CryptoStream cs = new CryptoStream(ms, RMCrypto.CreateDecryptor(Key, IV), CryptoStreamMode.Read);
                     // The decrypted data is never longer than the ciphertext, so this buffer is
                     // large enough.
-                    byte[] DecryptedBuffer = new byte[BufferSize];
+                    byte[] DecryptedBuffer = new byte[Buffer.Length];
                     int ReadLen = cs.Read(DecryptedBuffer, 0, DecryptedBuffer.Length);
                     byte[] TruncatedBuffer = new byte[ReadLen];
                     Array.Copy(DecryptedBuffer, TruncatedBuffer, ReadLen);

@@ -51,8 +51,7 @@ namespace TunnelRat
                 // Removes the directory and its separator, then cuts at the first lower-case
                 // ".exe", so "\Foo.exe" gives "Foo". A name without lower-case ".exe" makes
                 // Substring throw.
-                string baseName = appName.Substring(1, appName.IndexOf(".exe") - 1);
-                return baseName;
+                return appName.Substring(1, appName.IndexOf(".exe") - 1);
             } 
         }
         #endregion

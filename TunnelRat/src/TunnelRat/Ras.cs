@@ -341,11 +341,11 @@ namespace TunnelRat
                     return state.ERROR;
                 }
 
-                // Status returns CONNECTED, which is 0, only when RAS reports RASCS_Connected. Any
-                // other result means the dial returned success but the link is not up, so the
-                // handle is released.
+                // Status returns CONNECTED only when RAS reports RASCS_Connected. Any other result
+                // means the dial returned success but the link is not up, so the handle is
+                // released.
                 ras_state = Status(RasHandle);
-                if (ras_state != 0)
+                if (ras_state != state.CONNECTED)
                 {
                     Disconnect(RasHandle);
                     return ras_state;
@@ -518,14 +518,14 @@ namespace TunnelRat
             // Example: if the marshalled RASCONN is S bytes, lpCb is 256 × S. More than 256 active
             // connections would overflow the buffer. The return code is not checked, and
             // nConnections stays 0 on failure.
-            int lpCb = (int)RasCon[0].dwSize * RasCon.Length;
+            int lpCb = RasCon[0].dwSize * RasCon.Length;
 
 
             int nConnections = 0;
             RasEnumConnections(RasCon, ref lpCb, ref nConnections);
             for (int i = 0; i < nConnections; i++)
             {
-                RASCONN RasConnect = (RASCONN)RasCon[i];
+                RASCONN RasConnect = RasCon[i];
                 // Connection slots with a zero handle are skipped.
                 if (RasConnect.hrasconn == IntPtr.Zero)
                     continue;
@@ -551,7 +551,7 @@ namespace TunnelRat
             RASCONN[] RasCon = new RASCONN[256];    // mac ras allows 256 connections
             RasCon.Initialize();
             RasCon[0].dwSize = Marshal.SizeOf(typeof(RASCONN));
-            int lpCb = (int)RasCon[0].dwSize * RasCon.Length;
+            int lpCb = RasCon[0].dwSize * RasCon.Length;
 
 
             int nConnections = 0;
@@ -563,7 +563,7 @@ namespace TunnelRat
 
             for (int i = 0; i < nConnections; i++)
             {
-                RASCONN RasConnect = (RASCONN)RasCon[i];
+                RASCONN RasConnect = RasCon[i];
                 strConnections[i] = RasConnect.szEntryName;
             }
             return strConnections;
@@ -581,7 +581,7 @@ namespace TunnelRat
             RASDEVINFO[] RasDevInfo = new RASDEVINFO[256];
             RasDevInfo.Initialize();
             RasDevInfo[0].dwSize = Marshal.SizeOf(typeof(RASDEVINFO));
-            lpCb = (int)RasDevInfo[0].dwSize * RasDevInfo.Length;
+            lpCb = RasDevInfo[0].dwSize * RasDevInfo.Length;
             // The same 256-slot buffer pattern as the connection enumeration, with dwSize set only
             // on element 0. A failure leaves nDevices at 0, which yields an empty array.
             RasEnumDevices(RasDevInfo, ref lpCb, ref nDevices);
@@ -589,7 +589,7 @@ namespace TunnelRat
             String[] strDevices = new String[nDevices];
             for (int i = 0; i < nDevices; i++)
             {
-                RASDEVINFO RasDev = (RASDEVINFO)RasDevInfo[i];
+                RASDEVINFO RasDev = RasDevInfo[i];
                 strDevices[i] = RasDev.szDeviceType;
             }
 
@@ -604,7 +604,7 @@ namespace TunnelRat
             RASENTRYNAME[] RasEntry = new RASENTRYNAME[256];
             RasEntry.Initialize();
             RasEntry[0].dwSize = Marshal.SizeOf(typeof(RASENTRYNAME));
-            lpCb = (int)RasEntry[0].dwSize * RasEntry.Length;
+            lpCb = RasEntry[0].dwSize * RasEntry.Length;
 
             // Null for both the reserved argument and the phonebook enumerates the entries of the
             // default phonebook. The 256-slot limit applies here too.
@@ -614,7 +614,7 @@ namespace TunnelRat
 
             for (int i = 0; i < nEntries; i++)
             {
-                RASENTRYNAME entry = (RASENTRYNAME)RasEntry[i];
+                RASENTRYNAME entry = RasEntry[i];
                 strEntries[i] = entry.szEntryName;
             }
            
@@ -1307,9 +1307,6 @@ namespace TunnelRat
                 }
             }
         }
-        /// <summary>
-        /// CONNECTED must stay 0, because Connect compares the state against 0 to decide success.
-        /// </summary>
         public enum state
         {
             CONNECTED = 0,

@@ -166,7 +166,7 @@ namespace TunnelRat
 			int barWidth;
 			// Scaled against Max only; Value 40, Max 100 and a width of 332 give 132 pixels after
 			// truncation.
-			barWidth = (int)( (float)this.pValue / (float)this.pMax  *iWidth);
+			barWidth = (int)( (float)this.pValue / this.pMax  *iWidth);
 			// The same share of Max in whole percent, so Value 100 of Max 200 reads 50%.
 			string strPercent = this.pValue * 100 / this.pMax + "%";
 
@@ -179,7 +179,7 @@ namespace TunnelRat
 
 			e.Graphics.FillRectangle(fillBrush,iBorderThickness ,iBorderThickness  , iWidth , this.Height);
 			e.Graphics.FillRectangle(barBrush, iBorderThickness, iBorderThickness , barWidth  , this.Height);
-			e.Graphics.DrawString(strPercent, this.Font ,fontBrush , (float)((float)iWidth/2 - (stringsize.Width/2)) , (float)((float)iHeight/2 - (stringsize.Height*(0.8f))/2) );
+			e.Graphics.DrawString(strPercent, this.Font ,fontBrush , (float)iWidth/2 - (stringsize.Width/2) , (float)iHeight/2 - (stringsize.Height*(0.8f))/2 );
 			fontBrush.Dispose();
 			barBrush.Dispose();
 			fillBrush.Dispose();
