@@ -221,6 +221,10 @@ namespace TunnelRat.Tests
 				Thread t = Field<Thread>(TRUpdater.TRUpdater.Instance, "launcherThread");
 				return t == null || !t.IsAlive;
 			}, 30000));
+			// A check that Kill gave up on after two seconds holds its mutex until its last pause ends.
+			Mutex mut = Field<Mutex>(TRUpdater.TRUpdater.Instance, "mut");
+			Assert.True(mut.WaitOne(30000));
+			mut.ReleaseMutex();
 		}
 
 		/// <summary>
